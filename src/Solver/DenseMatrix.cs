@@ -208,6 +208,35 @@ namespace Solver
     }
 
     /// <summary>
+    /// One matrix row a line, values separated by spaces (by tabs in the Excel format), in the
+    /// current culture and without an exponent, so that DenseMatrix(string path) reads them back.
+    /// </summary>
+    private string[] WriteToLines(bool use_excel_format) {
+      string[] lines = new string[nRows];
+      string[] row = new string[nCols];
+      for (int i = 0; i < nRows; i++) {
+        for (int j = 0; j < nCols; j++)
+          row[j] = ToPlainString(this[i, j], CultureInfo.CurrentCulture);
+        lines[i] = String.Join(use_excel_format ? "\t" : " ", row);
+      }
+      return lines;
+    }
+
+    /// <summary>
+    /// The shortest digits that read back to the same value, written without an exponent and with
+    /// at least one decimal: 1E-05 as 0.00001, 2 as 2.0.
+    /// </summary>
+    internal static string ToPlainString(double value, IFormatProvider provider) {
+      string r = value.ToString("R", CultureInfo.InvariantCulture);
+      int e = r.IndexOf('E');
+      string mantissa = e < 0 ? r : r.Substring(0, e);
+      int exponent = e < 0 ? 0 : int.Parse(r.Substring(e + 1), CultureInfo.InvariantCulture);
+      int point = mantissa.IndexOf('.');
+      int decimals = point < 0 ? 0 : mantissa.Length - point - 1;
+      return value.ToString("F" + Math.Max(1, decimals - exponent), provider);
+    }
+
+    /// <summary>
     /// Prints diagnostics for a solution Sol of this * x = Y, measured as X0 with tolerances Tol.
     /// All vectors must match the matrix dimensions.
     /// </summary>

@@ -20,7 +20,7 @@ namespace Solver
         /// The sizes are passed by ref so the native side receives pointers, as its Cdecl entry
         /// expects; the arrays are marshalled as pointers to their first elements.
         /// </summary>
-        [DllImport(@"C:\Users\zenvoto\Documents\Visual Studio 2008\Projects\EnhancedSolution\Debug\EnhancedSolution.dll",
+        [DllImport("EnhancedSolution.dll",
             EntryPoint = "CALCULATE_RESIDUAL_SYM",
             ExactSpelling = true,
              CallingConvention = CallingConvention.Cdecl)]
@@ -33,7 +33,7 @@ namespace Solver
             double[] residual,
             double[] work);
 
-        [DllImport(@"C:\Users\zenvoto\Documents\Visual Studio 2008\Projects\EnhancedSolution\Debug\EnhancedSolution.dll",
+        [DllImport("EnhancedSolution.dll",
             EntryPoint = "CALCULATE_RESIDUAL_GEN",
             ExactSpelling = true,
              CallingConvention = CallingConvention.Cdecl)]
@@ -84,7 +84,7 @@ namespace Solver
     /// <summary>
     /// Abnormal processing termination
     /// </summary>
-    class DSSError : System.ApplicationException
+    public class DSSError : System.ApplicationException
     {
         public DSSError(string Message) : base(Message) { }
     }

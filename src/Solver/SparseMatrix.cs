@@ -12,6 +12,8 @@ using System.IO;
 
 using System.ComponentModel;
 
+using System.Globalization;
+
 
 
 namespace Solver {
@@ -1807,50 +1809,64 @@ namespace Solver {
 
         public void WriteToFileMatlab(string path) {
 
+            File.WriteAllLines(path, WriteToLines(true), Encoding.ASCII);
+
+        }
+
+        /// <summary>
+        /// Matlab format: one "row column value" line a term. Otherwise the "m= n= nz=" header line
+        /// and one line a row of "column value" pairs, each value with a decimal mark and no
+        /// exponent. Both are read back by SparseMatrix(string file_name).
+        /// </summary>
+        private string[] WriteToLines(bool use_Matlab_format) {
+
             // Symmetric matrices are written in full. Every off-diagonal entry is also written
             // mirrored, so the line count is 2*nz - nRows when each row holds its diagonal.
             string[] lines_r = new string[bSymm ? nNonzero * 2 - nRows : nNonzero];
+            // The "column value" pairs of each row; a mirrored entry comes from an earlier row, so
+            // it lands before the row's own entries and the columns stay ascending.
+            StringBuilder[] rows_r = new StringBuilder[nRows];
+            for(int i = 0; i < nRows; i++)
+                rows_r[i] = new StringBuilder();
 
             int linectr = 0;
 
             for(int i = 0; i < nRows; i++) {
+
                 for(int j = RowPointers[i]; j < RowPointers[i + 1]; j++) {
+
                     // Commas are turned into dots so the file reads the same under any culture.
                     lines_r[linectr] =
 
                         string.Format("{0:D} {1:D} {2}", i + 1, Columns[j - 1], Values[j - 1])
 
                         .Replace(",", ".");
+                    rows_r[i].Append(Columns[j - 1] + " " + DenseMatrix.ToPlainString(Values[j - 1], CultureInfo.InvariantCulture) + "  ");
 
                     linectr++;
 
                     if(bSymm && i + 1 != Columns[j - 1]) {
+
                         lines_r[linectr] =
 
                             string.Format("{0:D} {1:D} {2}", Columns[j - 1], i + 1, Values[j - 1])
 
                             .Replace(",", ".");
+                        rows_r[Columns[j - 1] - 1].Append((i + 1) + " " + DenseMatrix.ToPlainString(Values[j - 1], CultureInfo.InvariantCulture) + "  ");
 
                         linectr++;
+
                     }
 
                 }
 
             }
 
-            File.WriteAllLines(path, lines_r, Encoding.ASCII);
-
-
-
             if(linectr != lines_r.Length)
 
                 throw new InternalError(
 
-                  "nz != lines_r.Length after writing matrix to file "
-
-                  + path
-
-                  + ", nz = "
+                  "nz != lines_r.Length after writing matrix, nz = "
 
                   + linectr
 
@@ -1858,9 +1874,15 @@ namespace Solver {
 
                   + lines_r.Length);
 
+            if(use_Matlab_format)
+                return lines_r;
+            string[] header_lines = new string[nRows + 1];
+            header_lines[0] = "m=" + nRows + " n=" + nCols + " nz=" + linectr;
+            for(int i = 0; i < nRows; i++)
+                header_lines[i + 1] = rows_r[i].ToString().TrimEnd();
+            return header_lines;
+
         }
-
-
 
         /// <summary>
         /// Minimum-norm solution of A*x = y in which the variables flagged as measured stay at x0

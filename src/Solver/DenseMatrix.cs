@@ -524,15 +524,16 @@ namespace Solver
     }
 
     /// <summary>
-    /// The outputs are only zero-filled here: a zero vector of length nCols with num_indep and
-    /// num_zeros both 0.
+    /// Reconciliate with var_priority as its change_status (2 holds a variable at X0). With
+    /// exclude_zeros, a variable whose X0 is zero is held at zero only where zero_may_be_fixed is
+    /// true; elsewhere it is adjusted like the others.
     /// </summary>
     public Vector Reconciliate_WithPriorities(Vector Y, Vector X0, Vector Tol, bool[] zero_may_be_fixed, int[] var_priority, out int num_indep, bool exclude_zeros, out int num_zeros) {
-      num_indep = 0;
-      num_zeros = 0;
-
-      double[] result = new double[nCols];
-      return new Vector(result);
+      int[] change_status = (int[])var_priority.Clone();
+      for (int j = 0; j < change_status.Length; j++)
+        if (exclude_zeros && change_status[j] == 0 && X0[j] == 0 && !zero_may_be_fixed[j])
+          change_status[j] = 1;
+      return Reconciliate(Y, X0, Tol, change_status, out num_indep, exclude_zeros, out num_zeros);
     }
     /// <summary>
     /// Reconciles with a per-variable status. change_status 2 holds a variable at X0. When

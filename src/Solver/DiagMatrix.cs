@@ -64,8 +64,8 @@ namespace Solver
         throw new ImproperArgumentException("Unable to open file " + Path + " containing diag matrix");
       }
 
-      // Every run of non-whitespace becomes one element, so any separator token such as the ";"
-      // written by MatrixToFile is counted and then fails to parse.
+      // Every run of non-whitespace becomes one element, so the values must be separated by
+      // whitespace.
       string fPattern = @"\S+";
       System.Text.RegularExpressions.RegexOptions options = System.Text.RegularExpressions.RegexOptions.ExplicitCapture;
       System.Text.RegularExpressions.MatchCollection allDoubles = System.Text.RegularExpressions.Regex.Matches(s, fPattern, options);
@@ -98,9 +98,9 @@ namespace Solver
       string s1 = "";
       for (int i = 0; i < size; i++)
       {
-       // Writes values separated by " ; " on a single line, in the current culture's number
-       // format.
-       s1 = s1 + diagonal[i].ToString() + " ; ";
+       // Writes values separated by spaces on a single line, in the current culture's number
+       // format, as DiagMatrix(string Path) reads them.
+       s1 = s1 + diagonal[i].ToString() + " ";
       }
       s[0] = s1;
 

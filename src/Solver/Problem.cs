@@ -134,7 +134,7 @@ namespace Solver
                 // blanked, so a keyword may sit on its own line above its values.
                 if (Regex.IsMatch(ss, "^[\\s]*[\\w]+[\\s]*$") && sc < strs.Length - 1)
                 {
-                    ss += strs[sc + 1];
+                    ss += " " + strs[sc + 1];
                     strs[sc + 1] = "";
                 }
 

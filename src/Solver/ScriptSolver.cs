@@ -801,10 +801,8 @@ namespace Solver
             // ищем матрицу \mathbf Q: penalty matrix использующую только строки для линейно-независимых столбцов
             Matrix Qu1 = this.Q(UU, out Matrix Qu2);
 
-            // This is the residual of the a priori values, y - A x0. It is permuted here and
-            // passed with Perm to Rv1_3, which permutes it again.
-            Vector permutedRightHalfOfResiduals = Perm * (y - this * x0);
-            Vector Z = R.Rv1_3(Perm, permutedRightHalfOfResiduals);
+            // The residual of the a priori values, y - A x0; Rv1_3 applies Perm to it.
+            Vector Z = R.Rv1_3(Perm, y - this * x0);
 
             // The correction solved in scaled units is mapped back by Tol and added to x0.
             Vector x = TolDiagMatr * Qu1.T() * Z + x0;

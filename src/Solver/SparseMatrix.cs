@@ -2281,7 +2281,7 @@ namespace Solver {
 
             // If the native solver cannot factor or solve C, the result falls back to the
             // tolerance-weighted minimum-norm solution.
-            bool dss_success = C.DssSolution(y, out double[] z);
+            bool dss_success = C.DssSolution(x, out double[] z);
 
             if(!dss_success) {
 
@@ -2633,7 +2633,7 @@ namespace Solver {
                 throw new ImproperArgumentException("Invalid number of B's rows " + B.nRows + ", expected " + this.nRows);
 
             MKLNative.Initialize();
-            return null;
+            return new SparseMatrix(this.ToDenseMatrix().Pseudoinverse() * new DenseMatrix(B));
 
         }
 
@@ -7811,7 +7811,7 @@ namespace Solver {
 
             mid_abs_correctors.Sort();
 
-            Console.WriteLine(string.Format("   Correction median: {0:E1}", mid_abs_correctors[(this.nCols + 1) / 2]));
+            Console.WriteLine(string.Format("   Correction median: {0:E1}", mid_abs_correctors[this.nCols / 2]));
 
 
 

@@ -107,9 +107,8 @@ namespace Solver
         throw new ImproperArgumentException("Неправильный столбцовый индекс " + index_0_based + ", должен быть от 0 до " + (N - 1));
 
       // For a symmetric matrix only the upper triangle, diagonal included, is accepted; Row was
-      // already incremented by StartMatrixRow, so for the first row (Row == 1) column 0 is
-      // rejected too.
-      if (IsSymmetric && index_0_based < Row)
+      // already incremented by StartMatrixRow, so the current row's 0-based index is Row - 1.
+      if (IsSymmetric && index_0_based < Row - 1)
         throw new ImproperArgumentException("Ошибочная попытка добавления поддиагонального ненулевого элемента симметричной матрицы (столбцовый индекс " + index_0_based +
           " считая от 0, текущий индекс строки " + Row + ")");
 

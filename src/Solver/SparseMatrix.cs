@@ -1832,9 +1832,7 @@ namespace Solver {
             int linectr = 0;
 
             for(int i = 0; i < nRows; i++) {
-
                 for(int j = RowPointers[i]; j < RowPointers[i + 1]; j++) {
-
                     // Commas are turned into dots so the file reads the same under any culture.
                     lines_r[linectr] =
 
@@ -1846,7 +1844,6 @@ namespace Solver {
                     linectr++;
 
                     if(bSymm && i + 1 != Columns[j - 1]) {
-
                         lines_r[linectr] =
 
                             string.Format("{0:D} {1:D} {2}", Columns[j - 1], i + 1, Values[j - 1])
@@ -1855,7 +1852,6 @@ namespace Solver {
                         rows_r[Columns[j - 1] - 1].Append((i + 1) + " " + DenseMatrix.ToPlainString(Values[j - 1], CultureInfo.InvariantCulture) + "  ");
 
                         linectr++;
-
                     }
 
                 }

@@ -107,7 +107,7 @@ void mkl_dcsrmv(const char *transa, const int *m, const int *k, const double *al
 
 /* DSS: the handle is a pointer to this record, owned by the stand-in. */
 typedef struct {
-    int n, nnz, symmetric;
+    int n, symmetric;
     int *row_index, *columns;
     double *lu;
     int *ipiv;
@@ -121,15 +121,6 @@ typedef struct {
 #define MKL_DSS_ZERO_PIVOT (-7)
 #define MKL_DSS_SYMMETRIC 536870976L
 #define MKL_DSS_NON_SYMMETRIC 536871104L
-
-static void dss_free(dss_record *r)
-{
-    free(r->row_index);
-    free(r->columns);
-    free(r->lu);
-    free(r->ipiv);
-    free(r);
-}
 
 int dss_create(long long *handle, const long long *opt)
 {
@@ -162,7 +153,6 @@ int dss_define_structure(long long *handle, const long long *opt, const int *row
     free(r->row_index);
     free(r->columns);
     r->n = n;
-    r->nnz = nnz;
     r->symmetric = *opt == MKL_DSS_SYMMETRIC;
     r->row_index = malloc((size_t)(n + 1) * sizeof(int));
     r->columns = malloc((size_t)(nnz > 0 ? nnz : 1) * sizeof(int));
@@ -229,7 +219,11 @@ int dss_delete(long long *handle, const long long *opt)
     dss_record *r = (dss_record *)(size_t)*handle;
     if (!r)
         return MKL_DSS_STATE_ERR;
-    dss_free(r);
+    free(r->row_index);
+    free(r->columns);
+    free(r->lu);
+    free(r->ipiv);
+    free(r);
     *handle = 0;
     return MKL_DSS_SUCCESS;
 }

@@ -294,9 +294,11 @@ namespace Solver
                     max[i] = init[i] + tol[i];
             }
 
-            // min, max, names and ids are parsed but not passed to the returned Problem; only the
-            // flags are attached.
-            Problem ret = new Problem(Matrix, init, tol, rhs);
+            Problem ret = new Problem(Matrix, init, tol, rhs, var_ids, row_ids);
+            ret.lower_bounds = min;
+            ret.upper_bounds = max;
+            ret.VariableName = var_names;
+            ret.EquationName = row_names;
             ret.MayFixZero = may_fix_zero;
             ret.IsMeasured = is_measured;
             return ret;

@@ -2178,7 +2178,7 @@ namespace Solver {
 
             double one_2 = 1,
 
-              one_3 = 1;
+              one_3 = 0;
 
             char[] matdescra_2 = new char[] { 'G', '-', '-', 'F', '-', '-' };
 
@@ -2203,8 +2203,8 @@ namespace Solver {
 
                     int k = variable_recalc[j];
 
-                    // b_i is column k of L = (A*A')^-1 * B. A'*b_i then gives the effect of that
-                    // free variable on every column.
+                    // b_i is column k of L = (A*A')^-1 * B. A'*b_i, with beta = 0 so that p_i holds
+                    // this variable alone, gives the effect of that free variable on every column.
                     for(int i = 0; i < nRows; i++)
 
                         b_i[i] = L[k * nRows + i];

@@ -9,7 +9,7 @@ namespace Solver.Tests
     public void ReadFromFileReadsMatrixAndVectors()
     {
       // A keyword alone on its line takes its values from the next line.
-      string file = Helpers.TempFile("2 3 -1\n1 1 1\n1 2 -1\n2 2 1\nrhs 1 -2\ninit\n10 11,5 12\ntol 1 2 0\nis_measured 1 0 1\nmay_fix_zero 0 1 0\n");
+      string file = Helpers.TempFile("2 3 -1\n1 1 1\n1 2 -1\n2 2 1\nrhs 1 -2\ninit\n10 11,5 12\ntol 1 2 0\nis_measured 1 0 1\nmay_fix_zero 0 1 0\nmin 0 0 0\nmax 20 20 20\nvar_id 7 8 9\neq_id 1 2\n");
       Problem p = Problem.ReadFromFile(file);
       Helpers.Close(new double[,] { { 1, -1, 0 }, { 0, 1, -1 } }, p.A.ToDenseMatrix());
       Helpers.Close(new double[] { 1, -2 }, p.y);
@@ -17,6 +17,10 @@ namespace Solver.Tests
       Helpers.Close(new double[] { 1, 2, 0 }, p.tol);
       Assert.Equal(new[] { true, false, true }, p.IsMeasured);
       Assert.Equal(new[] { false, true, false }, p.MayFixZero);
+      Helpers.Close(new double[] { 0, 0, 0 }, p.lower_bounds);
+      Helpers.Close(new double[] { 20, 20, 20 }, p.upper_bounds);
+      Assert.Equal(new[] { 7, 8, 9 }, p.InitialIndexesOfColumns);
+      Assert.Equal(new[] { 1, 2 }, p.InitialIndexesOfRows);
     }
 
     [Fact]
@@ -26,6 +30,8 @@ namespace Solver.Tests
       Helpers.Close(new double[] { 0, 0 }, p.y);
       Helpers.Close(new double[] { 0, 0, 0 }, p.x0);
       Helpers.Close(new double[] { 1, 1, 1 }, p.tol);
+      Helpers.Close(new double[] { -1, -1, -1 }, p.lower_bounds);
+      Helpers.Close(new double[] { 1, 1, 1 }, p.upper_bounds);
 
       var e = Assert.ThrowsAny<Exception>(() => Problem.ReadFromFile(Helpers.TempFile("1 1 1\n1 2 -1\n2 2 1\n2 3 -1\ninit 1 2\n")));
       Assert.Contains("Incorrect number of terms 3 in line 'init', 4 expected", e.Message);

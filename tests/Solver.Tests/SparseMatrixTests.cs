@@ -151,6 +151,10 @@ namespace Solver.Tests
       // All measured: the projection of x0 itself.
       x = Helpers.A().GeneralizedProjectionSolution(new double[] { 0, 0 }, new double[] { 10, 11, 12 }, new double[] { 1, 1, 1 }, new[] { true, true, true });
       Helpers.Close(new double[] { 11, 11, 11 }, x);
+      // Two free variables: each one's column of C is its own.
+      var chain = new SparseMatrix(3, 4, 6, new[] { 1, 2, 2, 3, 3, 4 }, new double[] { 1, -1, 1, -1, 1, -1 }, new[] { 1, 3, 5, 7 });
+      x = chain.GeneralizedProjectionSolution(new double[] { 1, 1, 1 }, new double[] { 13, 0, 0, 10 }, new double[] { 1, 1, 1, 1 }, new[] { true, false, false, true });
+      Helpers.Close(new double[] { 13, 12, 11, 10 }, x);
       // The free fourth variable enters no equation, so the system for the free values is
       // singular and the minimum-norm solution is returned instead.
       var wide = new SparseMatrix(2, 4, 4, new[] { 1, 2, 2, 3 }, new double[] { 1, -1, 1, -1 }, new[] { 1, 3, 5 });

@@ -6,14 +6,7 @@ namespace Solver.Tests
 {
   public class MatrixTests
   {
-    static Matrix M(double[,] a)
-    {
-      var m = new Matrix(a.GetLength(0), a.GetLength(1));
-      for (int i = 0; i < m.NRows; i++)
-        for (int j = 0; j < m.NCols; j++)
-          m[i, j] = a[i, j];
-      return m;
-    }
+    static Matrix M(double[,] a) => Helpers.Dense(a).ToMatrix();
 
     static Vector V(params double[] v) => new Vector(v);
 

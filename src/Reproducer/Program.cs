@@ -35,6 +35,7 @@ namespace Reproducer
         catch (DSSError err)
         {
           P.Log += "TryToGetError: DSS error before iterative stage. \n" + err.Message + "\n" + err.StackTrace;
+          Console.WriteLine(P.Log);
           return;
         }
 

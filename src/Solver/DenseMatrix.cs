@@ -186,8 +186,11 @@ namespace Solver
             throw new ImproperArgumentException("Number of elements in row " + i + " of matrix from " +
                 path + " does not match the number of elements in the first row " + nCols);
         }
+        // As in DenseMatrix(string[], bool), '.' and ',' are both read as the decimal mark.
+        char sep = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
+        char sep_other = (sep == '.') ? ',' : '.';
         for (int j = 0; j < nCols; j++)
-          this[i, j] = System.Double.Parse(coll[j].ToString());
+          this[i, j] = System.Double.Parse(coll[j].ToString().Replace(sep_other, sep));
       }
     }
 
@@ -933,7 +936,7 @@ namespace Solver
       // Nullify singular numbers smaller than tolerance: (Numerical linear algebra © 1997 • Lloyd N. Trefethen,David Bau, III)
       double tolerance = 1e-16 * Math.Max(nRows, nCols) * Math.Abs(s[0]);
       for (int i = 0; i < num_singular; i++)
-        s[i] = (Math.Abs(s[i]) >= tolerance) ? 1 / s[i] : 0;
+        s[i] = (Math.Abs(s[i]) > tolerance) ? 1 / s[i] : 0;
       // Row i of V^T, at indices i, i + nCols, and so on, is scaled by 1/s_i. Together these rows
       // form S^+ V^T.
       for (int i = 0; i < num_singular; i++)
@@ -978,12 +981,12 @@ namespace Solver
 
       char c_Side;
       double[] takenMatrix = new double[nRows * Math.Max(nRows, nCols)];
-      double[] villMatrix = new double[nCols * Math.Max(nRows, nCols)]; // dorgbr requires that V^T has exactly n leading dimension
+      double[] villMatrix = new double[nCols * Math.Max(nRows, nCols)]; // dorgbr leaves V^T with the leading dimension m of a
 
       int ncvt = Math.Min(nRows, nCols);
       int nrcc = ncvt, ncuc = ncvt;
       char uplo = nRows < nCols ? 'L' : 'U'; // Lower bidiagonal when there are fewer rows than columns, otherwise upper
-      int vtcols = nCols, vtrows = nCols;
+      int vtcols = nCols, vtrows = nRows;
       int udim = nRows, ucdim = nRows;
       int ncc = 0;
       int ldc = 1;
@@ -1037,9 +1040,9 @@ namespace Solver
       if (info != 0)
         throw new System.Exception("Call to dbdsqr returns error " + info + 
             (info < 0 ? " (illegal value in argument number " + (-info).ToString() + ")" : ""));
-      DenseMatrix tmpMatrixTop = new DenseMatrix(nRows, nRows, takenMatrix);
+      DenseMatrix tmpMatrixTop = new DenseMatrix(nRows, nrcc, takenMatrix[..(nRows * nrcc)]);
       DenseMatrix tmpMatrixDThin = new DenseMatrix(1, num_singular, d1);
-      DenseMatrix tmpMatrixBottom = new DenseMatrix(ncuc, nCols, villMatrix);
+      DenseMatrix tmpMatrixBottom = new DenseMatrix(ncuc, nCols, Enumerable.Range(0, ncuc * nCols).Select(k => villMatrix[k / ncuc * nRows + k % ncuc]).ToArray());
       Console.WriteLine(" Matrix Q: \n" + tmpMatrixTop.ToString());
       Console.WriteLine(" Diagonal matrix D: \n" + tmpMatrixDThin.ToString());
       Console.WriteLine(" Matrix P: \n" + tmpMatrixBottom.ToString() + "\n\n");
@@ -1056,7 +1059,7 @@ namespace Solver
       double alpha = 1, beta = 0; // A = alpha * (MatrixTop * Matrix) + beta * A
       MKLNative.dgemm(ref c_conjtranspose, ref c_conjtranspose,
           ref nCols, ref nRows, ref num_singular,
-          ref alpha, villMatrix, ref ncuc,
+          ref alpha, villMatrix, ref nRows,
           takenMatrix, ref nRows,
           ref beta, a, ref nCols);
       return new DenseMatrix(nCols, nRows, a);

@@ -400,7 +400,7 @@ namespace Solver
             if (sparsedFlag)
             {
                 this.ConvertToSparsed();
-                this.sparsed = false;
+                this.sparsed = true;
             }
 
             return T;

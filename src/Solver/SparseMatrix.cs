@@ -2114,10 +2114,16 @@ namespace Solver {
 
 
             // With no free variables, the projected solution is the result and the solver handle
-            // is not used again.
-            if(m_d == 0)
+            // is released.
+            if(m_d == 0) {
+
+                e = 0;
+
+                MKLNative.dss_delete(ref pt, ref e);
 
                 return x;
+
+            }
 
 
 
@@ -2338,9 +2344,15 @@ namespace Solver {
 
             e = MKLNative.dss_factor_real(ref pt, ref e, this.Values);
 
-            if(e != 0)
+            if(e != 0) {
+
+                e = 0;
+
+                MKLNative.dss_delete(ref pt, ref e);
 
                 return false; // Нерешаемая матрица
+
+            }
 
 
 
@@ -2350,9 +2362,15 @@ namespace Solver {
 
             e = MKLNative.dss_solve_real(ref pt, ref e, y, ref nrhs, x);
 
-            if(e != 0)
+            if(e != 0) {
+
+                e = 0;
+
+                MKLNative.dss_delete(ref pt, ref e);
 
                 return false;
+
+            }
 
 
 
@@ -2452,8 +2470,8 @@ namespace Solver {
 
 
 
-            // Copy of the unscaled values, restored after the solution is built, so the caller
-            // sees this matrix unchanged on a normal return.
+            // Copy of the unscaled values, restored after the solution is built or when the solver
+            // fails, so the caller sees this matrix unchanged.
             double[] values_saved = new double[nNonzero];
 
             this.Values.CopyTo(values_saved, 0);
@@ -2489,11 +2507,11 @@ namespace Solver {
 
             double[] v = new double[nRows];
 
+            long pt = 0, e = 0;
+
 
 
             try {
-
-                long pt = 0, e = 0;
 
                 e = MKLNative.dss_create(ref pt, ref e);
 
@@ -2551,6 +2569,13 @@ namespace Solver {
             }
 
             catch(Exception ex) {
+
+                // The handle is released and this matrix unscaled before the error is passed on.
+                e = 0;
+
+                MKLNative.dss_delete(ref pt, ref e);
+
+                values_saved.CopyTo(this.Values, 0);
 
                 throw new DSSError("Ошибка при вызове MKLNative:   \n" + ex.Message + "  \n" + ex.StackTrace);
 
@@ -2885,11 +2910,11 @@ namespace Solver {
                         // contributes to the mirrored row.
                         int Row = Columns[j - 1] - 1;
 
-                        result[i] += Math.Abs(Values[j - 1]) * x[Row];
+                        result[i] += Math.Abs(Values[j - 1]) * Math.Abs(x[Row]);
 
                         if(Row != i)
 
-                            result[Row] += Math.Abs(Values[j - 1]) * x[i];
+                            result[Row] += Math.Abs(Values[j - 1]) * Math.Abs(x[i]);
 
                     }
             }
@@ -2905,17 +2930,9 @@ namespace Solver {
 
                         int Row = Columns[j - 1] - 1;
 
-                        result[i] += x[Row] * x[Row];
+                        result[i] += Math.Abs(Values[j - 1]) * Math.Abs(x[Row]);
 
                     }
-
-
-
-                // Вычисляем квадратный корень из результата
-
-                for(int i = 0; i < nRows; i++)
-
-                    result[i] = Math.Sqrt(result[i]);
 
             }
 
@@ -5631,13 +5648,13 @@ namespace Solver {
                 row_of_col_term[i] = -1; // По умолчанию ни в одной
 
             // index tracks the row owning nonzero i. The pointer test advances it when i reaches
-            // the start of the next row, so row_of_col_term holds the last row that contains each
-            // column.
+            // the start of the next row, past any empty rows, so row_of_col_term holds the last row
+            // that contains each column.
             index = 0;
 
             for(int i = 0; i < this.nNonzero; i++) {
 
-                if(RowPointers[index + 1] == i + 1)
+                while(RowPointers[index + 1] == i + 1)
 
                     index++;
 

@@ -402,8 +402,11 @@ namespace Solver
         if (sparsed)
         {
           // Insertion keeps ind sorted by shifting later entries one slot to the right; this needs
-          // spare capacity past nonZeros.
-          for (int t = 0; t < nonZeros; t++)
+          // spare capacity past nonZeros, so an array packed by ConvertToSparsed is grown to size.
+          if (vector.Length <= nonZeros)
+            Array.Resize(ref vector, size);
+          int t = 0;
+          for (; t < nonZeros; t++)
           {
             int indt = ind[t];
             if (indt < i)
@@ -428,6 +431,12 @@ namespace Solver
                 break;
               }
           } // Дошли до конца разреженного просмотра, которого не было
+          if (t == nonZeros) // i is past every stored index: append it
+          {
+            vector[t] = value;
+            ind[t] = i;
+            nonZeros += 1;
+          }
 
           // Growing past nonZerosLimit switches the vector to dense storage.
           if (nonZeros > nonZerosLimit)
@@ -503,9 +512,7 @@ namespace Solver
     public double NormC()
     {
       int indAbsMax = 0;
-      // InnerVector.Count() is the stored length, which for a sparse vector is the array length,
-      // not size.
-      for (int i=1; i<InnerVector.Count(); i++)
+      for (int i=1; i<size; i++)
         if (Math.Abs(this[i])>Math.Abs(this[indAbsMax]))
           indAbsMax = i;
       return Math.Abs(this[indAbsMax]);
@@ -524,9 +531,8 @@ namespace Solver
     /// </summary>
     public double Median()
     {
-      // For a sparse vector this works on the stored array, including unused slots and without the
-      // implicit zeros.
-      List<double> list = InnerVector.ToList();
+      // Read through the indexer, so the implicit zeros of a sparse vector count too.
+      List<double> list = Enumerable.Range(0, size).Select(i => this[i]).ToList();
       for (int i=0; i<list.Count; i++)
         list[i] = Math.Abs(list[i]);
       list.Sort();

@@ -23,6 +23,7 @@ namespace Solver.Tests
       Assert.Equal(values.Values, new DenseMatrix(excel).Values);
       Assert.Contains('\t', File.ReadAllText(excel));
       Assert.Equal(values.Values, new DenseMatrix(values.ToString().Split('\n'), false).Values);
+      Helpers.Close(new double[,] { { 1.5, 2 }, { 3, 4.25 } }, new DenseMatrix(Helpers.TempFile("1,5 2\n3 4.25\n")));
     }
 
     [Fact]
@@ -87,6 +88,8 @@ namespace Solver.Tests
       string text = Helpers.Output(() => p = Helpers.Dense(new double[,] { { 1, 2 }, { 3, 4 } }).Pseudoinverse_(1e-12));
       Helpers.Close(new double[,] { { -2, 1 }, { 1.5, -0.5 } }, p);
       Assert.Contains("Diagonal matrix D:", text);
+      foreach (var wide in new[] { new double[,] { { 1, 2 }, { 2, 4 }, { 3, 7 } }, new double[,] { { 1, 2, 3 }, { 2, 4, 7 } } })
+        Helpers.Output(() => Helpers.Close(Helpers.Dense(wide).Pseudoinverse().Values, Helpers.Dense(wide).Pseudoinverse_(1e-12).Values));
     }
 
     [Fact]

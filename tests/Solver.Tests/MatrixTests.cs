@@ -99,9 +99,20 @@ namespace Solver.Tests
       Assert.Equal(2, sparse.NonZeros);
       Assert.Equal(4.0, sparse[3]);
       Assert.Equal(0.0, sparse[4]);
+      Assert.Equal(4.0, sparse.NormC());
+      Assert.Equal(0.0, sparse.Median());
       string written = Helpers.TempFile();
       sparse.VectorToFile(written);
       Assert.Equal(new double[] { 0, 0, 0, 4, 0, 0, 0, 3 }, ToArray(new Vector(written)));
+      // Writes between and past the stored indices, and into an empty sparse vector.
+      var grown = new Vector(path);
+      grown[5] = 7;
+      grown[0] = 1;
+      Assert.Equal(new double[] { 1, 0, 0, 4, 0, 7, 0, 3 }, ToArray(grown));
+      var empty = new Vector(8, true);
+      empty[2] = 5;
+      empty[6] = 6;
+      Assert.Equal(new double[] { 0, 0, 5, 0, 0, 0, 6, 0 }, ToArray(empty));
 
       var dense = V(1, 2, 0, -4, 0, 0, 0, 2);
       Assert.Equal(5.0, sparse.Norm());

@@ -27,14 +27,14 @@ namespace Solver.Tests
     }
 
     // A has an all-zero second row, so A*A' is singular: the factorization fails before the
-    // solve loop and the program ends there.
+    // solve loop, and the program prints the error and ends there.
     [Fact]
     public void SingularProblemStopsBeforeTheLoop()
     {
       string file = Helpers.TempFile("1 1 1\n1 2 -1\n3 2 1\n3 3 -1\nrhs 0 0 0\ninit 10 11 12\n");
       var (code, output) = Run(file);
       Assert.Equal(0, code);
-      Assert.Equal("Problem " + file + "  3 x 3", output.Trim());
+      Assert.StartsWith("Problem " + file + "  3 x 3\nTryToGetError: DSS error before iterative stage.", output);
     }
   }
 }

@@ -101,8 +101,10 @@ namespace Solver.Tests
       Assert.Throws<ImproperArgumentException>(() => a.Axpy('X', 1, new double[] { 1, 2, 3 }, 0, null));
 
       double[] module = new double[2];
-      s.AxByModule(new double[] { 1, 2 }, module);
+      s.AxByModule(new double[] { 1, -2 }, module);
       Helpers.Close(new double[] { 4, 5 }, module);
+      a.AxByModule(new double[] { 1, -2, 3 }, module);
+      Helpers.Close(new double[] { 3, 5 }, module);
 
       Assert.Equal(2, a.RowLength(1));
       a.InitializeIds();
@@ -141,6 +143,10 @@ namespace Solver.Tests
       // A zero tolerance keeps its variable at x0.
       Helpers.Close(new double[] { 10, 11, 11 }, Helpers.A().MinimumNormSolution(new double[] { -1, 0 }, new double[] { 10, 0, 12 }, new double[] { 0, 1, 1 }));
       Assert.Throws<ImproperArgumentException>(() => Helpers.A().MinimumNormSolution(new double[] { 0, 0 }, new double[] { 1, 1, 1 }, new double[] { 1, -1, 1 }));
+      // Zero tolerances empty the first row, so A*A' is singular; the matrix is left unscaled.
+      SparseMatrix a = Helpers.A();
+      Assert.Throws<DSSError>(() => a.MinimumNormSolution(new double[] { 0, 0 }, new double[] { 10, 11, 12 }, new double[] { 0, 0, 1 }));
+      Assert.Equal(new double[] { 1, -1, 1, -1 }, a.Values);
     }
 
     [Fact]
@@ -244,6 +250,12 @@ namespace Solver.Tests
       Helpers.Close(new double[,] { { -1, 0.5 } }, c.ToDenseMatrix());
       Assert.Equal(new double[] { -2 }, q);
       Assert.Equal(new[] { 1, -1, 2 }, edges);
+
+      // The empty row 1 comes before the rows that hold the excluded columns 0 and 1.
+      m = new SparseMatrix(Helpers.Dense(new double[,] { { 0, 0, 1, -1, 0 }, { 0, 0, 0, 0, 0 }, { 1, 1, 0, 0, 0 }, { -1, 0, 1, 0, 0 }, { 1, 0, 0, 1, -1 } }));
+      c = m.ReduceToCommercialMatrix_MatrixMethod_2(new[] { true, true, false, false, false }, out edges, out nodes, new double[] { 1, 0, 2, 3, 4 }, out q);
+      Helpers.Close(new double[,] { { 1, -1, 0 }, { -1, -1, 1 } }, c.ToDenseMatrix());
+      Assert.Equal(new double[] { 1, -7 }, q);
     }
 
     [Fact]

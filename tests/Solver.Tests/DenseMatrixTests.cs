@@ -88,8 +88,8 @@ namespace Solver.Tests
       string text = Helpers.Output(() => p = Helpers.Dense(new double[,] { { 1, 2 }, { 3, 4 } }).Pseudoinverse_(1e-12));
       Helpers.Close(new double[,] { { -2, 1 }, { 1.5, -0.5 } }, p);
       Assert.Contains("Diagonal matrix D:", text);
-      foreach (var wide in new[] { new double[,] { { 1, 2 }, { 2, 4 }, { 3, 7 } }, new double[,] { { 1, 2, 3 }, { 2, 4, 7 } } })
-        Helpers.Output(() => Helpers.Close(Helpers.Dense(wide).Pseudoinverse().Values, Helpers.Dense(wide).Pseudoinverse_(1e-12).Values));
+      foreach (var nonSquare in new[] { new double[,] { { 1, 2 }, { 2, 4 }, { 3, 7 } }, new double[,] { { 1, 2, 3 }, { 2, 4, 7 } } })
+        Helpers.Output(() => Helpers.Close(Helpers.Dense(nonSquare).Pseudoinverse().Values, Helpers.Dense(nonSquare).Pseudoinverse_(1e-12).Values));
     }
 
     [Fact]

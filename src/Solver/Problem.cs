@@ -373,11 +373,11 @@ namespace Solver
 
         public void AATCreate(bool weighted_projection)
         {
-            AATCreate_Stage1of2_Allocate(weighted_projection);
-            AATCreate_Stage2of2_Factorize();
+            AATAllocate(weighted_projection);
+            AATFactorize();
         }
 
-        private void AATCreate_Stage1of2_Allocate(bool weighted_projection)
+        private void AATAllocate(bool weighted_projection)
         {
             weighted_proj = weighted_projection;
             // Weighted projection uses (A*D)(A*D)^T with D = diag(tol). A's values are scaled
@@ -422,7 +422,7 @@ namespace Solver
         /// .NET 4 instead of terminating the process.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        private void AATCreate_Stage2of2_Factorize()
+        private void AATFactorize()
         {
             Int64 opt = 0;
             try

@@ -217,17 +217,17 @@ namespace Solver
 
             for (int i = 0; i < nRows; i++)
             {
-                MatchCollection DegreeMatch = Regex.Matches(s[i], @"[0123456789\,\.\-\+]+", RegexOptions.ExplicitCapture);
+                MatchCollection numberMatches = Regex.Matches(s[i], @"[0123456789\,\.\-\+]+", RegexOptions.ExplicitCapture);
 
                 if (i == 0)
                 {
-                    nCols = DegreeMatch.Count;
+                    nCols = numberMatches.Count;
                     if (nCols < 1) throw new ImproperArgumentException("Empty first line of the matrix " + Path);
                     matrix = new Vectors(nRows, nCols);
                 }
-                else if (nCols != DegreeMatch.Count) throw new
+                else if (nCols != numberMatches.Count) throw new
                             ImproperArgumentException("Number of elements in line " + i + "of the matrix " + Path + " does not much to number of elements in the first line " + nCols);
-                for (int j = 0; j < nCols; j++) matrix[i, j] = double.Parse(DegreeMatch[j].ToString());
+                for (int j = 0; j < nCols; j++) matrix[i, j] = double.Parse(numberMatches[j].ToString());
 
             }
 
@@ -597,15 +597,15 @@ namespace Solver
 
             DiagMatrix PermInit = new DiagMatrix(m, 1); Perm = new Matrix(PermInit); //to process zero elements in Ci
             Perm.ConvertToSparsed();
-            bool demande1 = false;
+            bool zeroSource = false;
             // ki counts row moves over the whole factorisation and is never reset. With m = 4, two
             // moves while j = 1 give ki = 2. The check j + ki > m - 1 then stops the work at j =
             // 2, so at most m - 1 - j moves remain for later rows.
             int ki = 0;
             for (int j = 0; j < m; j++)
             {
-                UU[j] = Rv[j].House(j, out demande1);
-                while (demande1) /* moving the j-th line to the bottom
+                UU[j] = Rv[j].House(j, out zeroSource);
+                while (zeroSource) /* moving the j-th line to the bottom
                                     to have a non-zero coefficient on the diagonal*/
                 {
                     ki++;
@@ -632,7 +632,7 @@ namespace Solver
                     Rv = Rr * Rv;
                     Perm = Rr * Perm;
 
-                    UU[j] = Rv[j].House(j, out demande1);
+                    UU[j] = Rv[j].House(j, out zeroSource);
 
                 }
                 if ((j + ki) > (m - 1))
@@ -864,7 +864,7 @@ namespace Solver
             //Вычисление матрицы Qu2, входящей в решение
             //Матрица R, UU по-прежнему определяют ортогонализацию 
             //, матрица Qu2 строится по UU
-            Matrix Qu1 = this.Q(UU, out Matrix Qu2);
+            this.Q(UU, out Matrix Qu2);
 
             Matrix AIn = D - TolDiagMatr * Qu2 * DiagMatrInvTol;
             Vector x = this.Householder3Part2(R, UU, Perm, y);
@@ -883,7 +883,7 @@ namespace Solver
             Matrix Perm_AInv;
             A.MyRQ3(out UU_AInv, out R_AInv, out Perm_AInv);
 
-            Matrix Qu1_AInv = A.Q(UU_AInv, out Matrix Qu2_AInv);
+            A.Q(UU_AInv, out Matrix Qu2_AInv);
 
             Vector x1 = this.Householder3Part2(R_AInv, UU_AInv, Perm_AInv, aggregate);
 
@@ -947,13 +947,13 @@ namespace Solver
             if (Sol.Size != nCols)
                 throw new ImproperArgumentException("Length of vector sol " + Sol.Size + " is not equal to number of matrix columns " + nCols);
 
-            Vector RRight = this * Sol - Y;
+            Vector Residual = this * Sol - Y;
             double minSolComponent = Sol[0];
             double minTolComponent = Tol[0];
             int minComponentIndex = 0;
             int negCount = 0;
-            int negMenReqCount = 0;
-            int negMeasReqCount = 0;
+            int negOverTolCount = 0;
+            int negZeroMeasuredCount = 0;
             int zeroTolCount = 0;
             for (int i = 0; i < nCols; i++)
             {
@@ -968,8 +968,8 @@ namespace Solver
                     negCount++;
                     // A negative value counts as "over tol" when its magnitude exceeds its
                     // tolerance. The count among zero-measured uses exact equality X0[i] == 0.
-                    if (-Sol[i] > Tol[i]) negMenReqCount++;
-                    if (X0[i] == 0) negMeasReqCount++;
+                    if (-Sol[i] > Tol[i]) negOverTolCount++;
+                    if (X0[i] == 0) negZeroMeasuredCount++;
                 }
 
                 if (Tol[i] < minTolComponent) minTolComponent = Tol[i];
@@ -978,9 +978,9 @@ namespace Solver
 
             Console.WriteLine();
             Console.WriteLine("   Dense matrix " + name + "  " + nRows + " x " + nCols);
-            Console.WriteLine("   Error norm >>>>> " + string.Format("{0:E1}", RRight.Norm()) + " <<<<<");
-            Console.WriteLine("   Negative sol components: " + negCount + " (" + negMenReqCount + " over tol)" + ((negCount > 0) ? string.Format(", min {0:E1} at {1:D}", minSolComponent, minComponentIndex, Tol[minComponentIndex]) : ""));
-            Console.WriteLine("   Negative sol components among zero-measured: " + negMeasReqCount);
+            Console.WriteLine("   Error norm >>>>> " + string.Format("{0:E1}", Residual.Norm()) + " <<<<<");
+            Console.WriteLine("   Negative sol components: " + negCount + " (" + negOverTolCount + " over tol)" + ((negCount > 0) ? string.Format(", min {0:E1} at {1:D}", minSolComponent, minComponentIndex, Tol[minComponentIndex]) : ""));
+            Console.WriteLine("   Negative sol components among zero-measured: " + negZeroMeasuredCount);
             Console.WriteLine("   Zero tolerances: " + zeroTolCount);
             if (zeroTolCount == 0) Console.WriteLine("   Minimum tolerance: " + string.Format("{0:E1}", minTolComponent));
 

@@ -432,24 +432,24 @@ namespace Solver
         throw new ImproperArgumentException("Length of tol = " + tol.Length +
             " is not equal to number of matrix columns " + nCols);
       // Info about tolerance range:
-      int tol_MinimalTol_Index = 0;
-      int tol_MaximalTol_Index = 0;
+      int min_abs_index = 0;
+      int max_abs_index = 0;
       // These index scans only build the text appended to error messages. They do not affect the
       // solution.
       for (int j = 1; j < tol.Length; j++) {
-        if (Math.Abs(tol[j]) < Math.Abs(tol[tol_MinimalTol_Index]))
-          tol_MinimalTol_Index = j;
-        else if (Math.Abs(tol[j]) > Math.Abs(tol[tol_MaximalTol_Index]))
-          tol_MaximalTol_Index = j;
+        if (Math.Abs(tol[j]) < Math.Abs(tol[min_abs_index]))
+          min_abs_index = j;
+        else if (Math.Abs(tol[j]) > Math.Abs(tol[max_abs_index]))
+          max_abs_index = j;
       }
-      String bug_info = "Tol range " + (Math.Abs(tol[tol_MinimalTol_Index])).ToString("E2") + " to " + Math.Abs(tol[tol_MaximalTol_Index]).ToString("E2");
+      String bug_info = "Tol range " + (Math.Abs(tol[min_abs_index])).ToString("E2") + " to " + Math.Abs(tol[max_abs_index]).ToString("E2");
       for (int j = 0; j < x0.Length; j++) {
-        if (Math.Abs(x0[j]) < Math.Abs(x0[tol_MinimalTol_Index]))
-          tol_MinimalTol_Index = j;
-        else if (Math.Abs(x0[j]) > Math.Abs(x0[tol_MaximalTol_Index]))
-          tol_MaximalTol_Index = j;
+        if (Math.Abs(x0[j]) < Math.Abs(x0[min_abs_index]))
+          min_abs_index = j;
+        else if (Math.Abs(x0[j]) > Math.Abs(x0[max_abs_index]))
+          max_abs_index = j;
       }
-      bug_info = bug_info + "; x0 range " + Math.Abs(x0[tol_MinimalTol_Index]).ToString("E2") + " to " + Math.Abs(x0[tol_MaximalTol_Index]).ToString("E2");
+      bug_info = bug_info + "; x0 range " + Math.Abs(x0[min_abs_index]).ToString("E2") + " to " + Math.Abs(x0[max_abs_index]).ToString("E2");
       // Call
       MKLNative.Initialize();
       int NRHS = 1;
@@ -501,8 +501,7 @@ namespace Solver
         throw new System.Exception("Calculation call to DGELSY returns error " + info + "; " + bug_info);
       foreach (double item in y_)
       {
-        double value = (double)item;
-        if (Double.IsNaN(value))
+        if (Double.IsNaN(item))
         {
           string savePath = "P_decomposed_nan.txt";
           throw new System.Exception("Nan in DGELSY solution, rank = " + rank + ", condition number = " + rcond.ToString() + "; " +
@@ -516,8 +515,7 @@ namespace Solver
         xa[j] = y_[j] * tol[j] + x0[j]; // Restore
       foreach (double item in xa)
       {
-        double value = (double)item;
-        if (Double.IsNaN(value))
+        if (Double.IsNaN(item))
         {
           throw new System.Exception("Nan in restored solution; " + bug_info );
         }
@@ -558,7 +556,7 @@ namespace Solver
         throw new ImproperArgumentException("Length of change_status = " + change_status.Length +
             " does not match number of matrix columns " + nCols);
       num_zeros = 0;
-      int num_fixed = 0; // Number of fixed value2
+      int num_fixed = 0; // Number of fixed variables
       // basis_ind stores a 1-based position in the reduced problem, so 0 can mark an excluded
       // column. For example, statuses {0, 2, 0} with nothing zero give {1, 0, 2}.
       int[] basis_ind = new int[nCols]; // mapping i-th column to basis index: 0 if basis_ind[i] == 0, > 0 if basis_ind[i] != 0
@@ -980,8 +978,8 @@ namespace Solver
       double[] taup = new double[num_singular];
 
       char c_Side;
-      double[] takenMatrix = new double[nRows * Math.Max(nRows, nCols)];
-      double[] villMatrix = new double[nCols * Math.Max(nRows, nCols)]; // dorgbr leaves V^T with the leading dimension m of a
+      double[] u = new double[nRows * Math.Max(nRows, nCols)];
+      double[] vt = new double[nCols * Math.Max(nRows, nCols)]; // dorgbr leaves V^T with the leading dimension m of a
 
       int ncvt = Math.Min(nRows, nCols);
       int nrcc = ncvt, ncuc = ncvt;
@@ -1003,13 +1001,13 @@ namespace Solver
             (info < 0 ? " (illegal value in argument number " + (-info).ToString() + ")" : ""));
       work_size = Math.Max(work_size, (int)(wtmp[0]) + 1);
       c_Side = 'Q';
-      MKLNative.dorgbr(ref c_Side, ref nRows, ref nrcc, ref nCols, takenMatrix, ref nRows, tauq, wtmp, ref lwork, ref info);
+      MKLNative.dorgbr(ref c_Side, ref nRows, ref nrcc, ref nCols, u, ref nRows, tauq, wtmp, ref lwork, ref info);
       if (info != 0)
         throw new System.Exception("First workspace query to dorgbr returns error " + info + 
             (info < 0 ? " (illegal value in argument number " + (-info).ToString() + ")" : ""));
       work_size = Math.Max(work_size, (int)(wtmp[0]) + 1);
       c_Side = 'P';
-      MKLNative.dorgbr(ref c_Side, ref ncuc, ref nCols, ref nRows, villMatrix, ref nRows, taup, wtmp, ref lwork, ref info);
+      MKLNative.dorgbr(ref c_Side, ref ncuc, ref nCols, ref nRows, vt, ref nRows, taup, wtmp, ref lwork, ref info);
       if (info != 0)
         throw new System.Exception("Second workspace query to dorgbr returns error " + info + 
             (info < 0 ? " (illegal value in argument number " + (-info).ToString() + ")" : ""));
@@ -1023,26 +1021,26 @@ namespace Solver
 
       // dorgbr builds Q and P^T from the reflectors that dgebrd left in a, so each output buffer
       // starts as a copy of the reduced matrix.
-      a.CopyTo(takenMatrix, 0);
-      a.CopyTo(villMatrix, 0);
+      a.CopyTo(u, 0);
+      a.CopyTo(vt, 0);
       c_Side = 'Q';
-      MKLNative.dorgbr(ref c_Side, ref nRows, ref nrcc, ref nCols, takenMatrix, ref nRows, tauq, wtmp, ref work_size, ref info);
+      MKLNative.dorgbr(ref c_Side, ref nRows, ref nrcc, ref nCols, u, ref nRows, tauq, wtmp, ref work_size, ref info);
       if (info != 0)
         throw new System.Exception("First call to dorgbr returns error " + info + 
             (info < 0 ? " (illegal value in argument number " + (-info).ToString() + ")" : ""));
       c_Side = 'P';
-      MKLNative.dorgbr(ref c_Side, ref ncuc, ref nCols, ref nRows, villMatrix, ref nRows, taup, wtmp, ref work_size, ref info);
+      MKLNative.dorgbr(ref c_Side, ref ncuc, ref nCols, ref nRows, vt, ref nRows, taup, wtmp, ref work_size, ref info);
       if (info != 0)
         throw new System.Exception("Second call to dorgbr returns error " + info + 
             (info < 0 ? " (illegal value in argument number " + (-info).ToString() + ")" : ""));
       MKLNative.dbdsqr(ref uplo, ref ncvt, ref vtcols, ref udim, ref ncc,
-          d1, e, villMatrix, ref vtrows, takenMatrix, ref ucdim, null, ref ldc, wtmp, ref info);
+          d1, e, vt, ref vtrows, u, ref ucdim, null, ref ldc, wtmp, ref info);
       if (info != 0)
         throw new System.Exception("Call to dbdsqr returns error " + info + 
             (info < 0 ? " (illegal value in argument number " + (-info).ToString() + ")" : ""));
-      DenseMatrix tmpMatrixTop = new DenseMatrix(nRows, nrcc, takenMatrix[..(nRows * nrcc)]);
+      DenseMatrix tmpMatrixTop = new DenseMatrix(nRows, nrcc, u[..(nRows * nrcc)]);
       DenseMatrix tmpMatrixDThin = new DenseMatrix(1, num_singular, d1);
-      DenseMatrix tmpMatrixBottom = new DenseMatrix(ncuc, nCols, Enumerable.Range(0, ncuc * nCols).Select(k => villMatrix[k / ncuc * nRows + k % ncuc]).ToArray());
+      DenseMatrix tmpMatrixBottom = new DenseMatrix(ncuc, nCols, Enumerable.Range(0, ncuc * nCols).Select(k => vt[k / ncuc * nRows + k % ncuc]).ToArray());
       Console.WriteLine(" Matrix Q: \n" + tmpMatrixTop.ToString());
       Console.WriteLine(" Diagonal matrix D: \n" + tmpMatrixDThin.ToString());
       Console.WriteLine(" Matrix P: \n" + tmpMatrixBottom.ToString() + "\n\n");
@@ -1053,14 +1051,14 @@ namespace Solver
       {
         int l = j;
         for(int i=0; i<nCols; i++, l += nRows)
-          villMatrix[l] *= d1[j];
+          vt[l] *= d1[j];
       }
 
       double alpha = 1, beta = 0; // A = alpha * (MatrixTop * Matrix) + beta * A
       MKLNative.dgemm(ref c_conjtranspose, ref c_conjtranspose,
           ref nCols, ref nRows, ref num_singular,
-          ref alpha, villMatrix, ref nRows,
-          takenMatrix, ref nRows,
+          ref alpha, vt, ref nRows,
+          u, ref nRows,
           ref beta, a, ref nCols);
       return new DenseMatrix(nCols, nRows, a);
     }

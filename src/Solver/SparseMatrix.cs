@@ -2184,7 +2184,7 @@ namespace Solver {
 
             double one_2 = 1,
 
-              one_3 = 0;
+              zero = 0;
 
             char[] matdescra_2 = new char[] { 'G', '-', '-', 'F', '-', '-' };
 
@@ -2239,7 +2239,7 @@ namespace Solver {
 
                         b_i,
 
-                        ref one_3,
+                        ref zero,
 
                         p_i);
 
@@ -2593,7 +2593,7 @@ namespace Solver {
             // overwrite x instead of adding to it.
             char matdescra_transp_2 = 'T';
 
-            double one_2 = 1.0, one_3 = 0.0;
+            double one_2 = 1.0, zero = 0.0;
 
             char[] matdescra_2 = new char[] { 'G', '-', '-', 'F', '-', '-' };
 
@@ -2623,7 +2623,7 @@ namespace Solver {
 
               v,
 
-              ref one_3,
+              ref zero,
 
               x);
 
@@ -6925,21 +6925,21 @@ namespace Solver {
 
             for(int i = 0; i < n; i++) {
 
-                int land = 0;
+                int chain_length = 0;
 
                 int j;
 
                 for(j = i + 1; node_status[j - 1] > 0; j = node_status[j - 1]) {
 
-                    land++;
+                    chain_length++;
 
-                    if(land > n)
+                    if(chain_length > n)
 
                         throw new InternalError("Looping chain of aggregated nodes");
 
                 }
 
-                if(land < 1)
+                if(chain_length < 1)
 
                     continue;
 
